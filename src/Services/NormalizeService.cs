@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text;
 using DordeTix.Models;
-using DordeTix.Utils;
 
 namespace DordeTix.Services;
 

@@ -103,7 +103,7 @@ public partial class OpenXmlParserService
 
     private static void ReadProperties(DocumentInfo info, WordprocessingDocument doc)
     {
-        PackageProperties p = doc.PackageProperties;
+        var p = doc.PackageProperties;
         AddProp(info, "作者", p.Creator);
         AddProp(info, "最后修改人", p.LastModifiedBy);
         AddProp(info, "标题", p.Title);

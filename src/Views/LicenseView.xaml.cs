@@ -59,9 +59,9 @@ namespace DordeTix.Views
         private async void Verify_Click(object sender, RoutedEventArgs e)
         {
             MessageText.Text = "正在重新校验授权...";
-            // reportUsage is false, so a manual re-check runs with that option turned off. Unlike
+            // A manual re-check asks the server and does not fall back on the offline grace. Unlike
             // activation, no button is disabled here, so repeated clicks can overlap.
-            var result = await _service.VerifyOnlineAsync(reportUsage: false);
+            var result = await _service.VerifyOnlineAsync(allowOfflineGrace: false);
             var (ok, msg) = result;
             MessageBox.Show(msg, ok ? "授权正常" : "授权异常", MessageBoxButton.OK,
                 ok ? MessageBoxImage.Information : MessageBoxImage.Warning);
