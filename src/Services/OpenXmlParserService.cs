@@ -276,13 +276,15 @@ public partial class OpenXmlParserService
         {
             try
             {
-                using var sr = new StreamReader(part.GetStream());
-                var xml = sr.ReadToEnd();
-                // This is a plain substring test on the raw XML of the part. Any occurrence of
-                // PAGE, including inside NUMPAGES or element names, counts as a match.
-                return xml.Contains("PAGE", StringComparison.OrdinalIgnoreCase)
-                    || xml.Contains("NUMPAGES", StringComparison.OrdinalIgnoreCase)
-                    || (xml.Contains("第 ", StringComparison.OrdinalIgnoreCase) && xml.Contains("页", StringComparison.OrdinalIgnoreCase));
+                var root = part.RootElement!;
+                // Only field instructions (w:fldSimple w:instr, w:instrText) are tested for PAGE,
+                // which NUMPAGES holds too, and only the text for 第 … 页; element and attribute
+                // names such as w:type="page" or w:lastRenderedPageBreak are not looked at.
+                var fields = string.Join(" ", root.Descendants<SimpleField>().Select(f => f.Instruction?.Value).Concat(root.Descendants<FieldCode>().Select(c => c.Text)));
+                var text = root.InnerText;
+                return fields.Contains("PAGE", StringComparison.OrdinalIgnoreCase)
+                    || fields.Contains("NUMPAGES", StringComparison.OrdinalIgnoreCase)
+                    || (text.Contains("第 ", StringComparison.OrdinalIgnoreCase) && text.Contains("页", StringComparison.OrdinalIgnoreCase));
             }
             catch { return false; }
         }
