@@ -1,4 +1,6 @@
+using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using DordeTix.Models;
 using DordeTix.Services;
 
 namespace DordeTix.Tests;
@@ -64,5 +66,25 @@ public class FormatReadTests
     {
         Assert.Equal("小四", FormatReadService.ToChineseFontSize(12));
         Assert.Equal("13磅", FormatReadService.ToChineseFontSize(13));
+    }
+
+    [Fact]
+    public void AParagraphThatFailsToReadKeepsItsNumberAndLaterParagraphsKeepTheirs()
+    {
+        TestApp.Start();
+        var path = Path.Combine(TestApp.TempDir(), "坏段落.docx");
+        using (var doc = WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+        {
+            doc.AddMainDocumentPart().Document = new Document(new Body(
+                TestApp.Para("第一段"),
+                new Paragraph("<w:p xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:pPr><w:ind w:firstLineChars=\"abc\"/></w:pPr><w:r><w:t>第二段</w:t></w:r></w:p>"),
+                TestApp.Para("第三段：联系电话13812345678")));
+        }
+
+        var info = new OpenXmlParserService().Parse(path);
+        var issues = new AuditEngineService().Audit(path, TestApp.DefaultTemplate(), new AuditOptions());
+
+        Assert.Equal([1, 3], info.Paragraphs.Select(p => p.Index));
+        Assert.StartsWith("正文段落 第 3 段", Assert.Single(issues, i => i.IssueType == "手机号风险").Location);
     }
 }

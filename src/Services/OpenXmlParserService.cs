@@ -33,12 +33,9 @@ public partial class OpenXmlParserService
             }
             catch (Exception ex)
             {
-                // ++idx in ReadParagraph may not have run before the throw, so idx + 1 is the best
-                // estimate of the failed paragraph's number.
-                _log.Warn($"段落解析跳过：第 {idx + 1} 段。原因：{ex.Message}");
-                // The counter is advanced here too, so a skipped paragraph still takes up its
+                // ++idx has already run as the argument, so a skipped paragraph keeps its own
                 // number and later paragraphs keep their positions.
-                idx++;
+                _log.Warn($"段落解析跳过：第 {idx} 段。原因：{ex.Message}");
             }
         }
 
@@ -61,8 +58,7 @@ public partial class OpenXmlParserService
                 }
                 catch (Exception ex)
                 {
-                    _log.Warn($"表格段落解析跳过：第 {idx + 1} 段。原因：{ex.Message}");
-                    idx++;
+                    _log.Warn($"表格段落解析跳过：第 {idx} 段。原因：{ex.Message}");
                 }
             }
             info.Tables.Add(table);
