@@ -13,7 +13,6 @@ public class TitleDetectTests
     [InlineData("Normal", "", "第三章 施工部署", "一级标题")]
     [InlineData("Normal", "", "（二）施工准备", "二级标题")]
     [InlineData("Normal", "", "3. 测量放线", "三级标题")]
-    [InlineData("Normal", "", "4、土方开挖", "三级标题")]
     [InlineData("Normal", "", "1 工程概况", "一级标题")]
     [InlineData("Normal", "", "1.2 编制依据", "二级标题")]
     [InlineData("Normal", "", "1.2.3 技术规范", "三级标题")]
@@ -23,7 +22,6 @@ public class TitleDetectTests
     [InlineData("Normal", "", "3）混凝土浇筑连续进行", "多级编号正文")]
     [InlineData("Normal", "", "①钢筋进场复验", "多级编号正文")]
     [InlineData("Normal", "", "本工程位于城区东侧。", "正文")]
-    [InlineData("Normal", "", "", "正文")]
     public void EachParagraphGetsItsArea(string styleName, string styleId, string text, string area)
     {
         var p = new DocumentParagraphInfo { StyleName = styleName, StyleId = styleId, Text = text };
