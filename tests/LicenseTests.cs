@@ -7,8 +7,8 @@ using DordeTix.Services;
 namespace DordeTix.Tests;
 
 /// <summary>
-/// Each test points zenvirix_auth_config.json at its own stand-in licence server on 127.0.0.1 and
-/// starts without a licence cache.
+/// Each test starts the program, points zenvirix_auth_config.json at its own stand-in licence
+/// server on 127.0.0.1 and starts without a licence cache.
 /// </summary>
 public class LicenseTests : IDisposable
 {
@@ -17,6 +17,7 @@ public class LicenseTests : IDisposable
 
     public LicenseTests()
     {
+        TestApp.Start();
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
