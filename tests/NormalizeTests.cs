@@ -1,3 +1,5 @@
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 using DordeTix.Models;
 using DordeTix.Services;
 
@@ -26,5 +28,25 @@ public class NormalizeTests
         var after = audit.Audit(output, template, new AuditOptions());
         Assert.DoesNotContain(after, i => fixable.Contains(i.IssueType));
         Assert.Contains(after, i => i.IssueType == "手机号风险");
+    }
+
+    [Fact]
+    public void PageNumbersInTheFooterGoWhileTheFooterStays()
+    {
+        TestApp.Start();
+        var path = TestApp.CreateTender(TestApp.TempDir());
+        using (var doc = WordprocessingDocument.Open(path, true))
+            doc.MainDocumentPart!.AddNewPart<FooterPart>().Footer = new Footer(new Paragraph(
+                new Run(new Text("页码 ") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }),
+                new SimpleField(new Run(new Text("1"))) { Instruction = " PAGE " },
+                new Run(new FieldChar { FieldCharType = FieldCharValues.Begin }), new Run(new FieldCode(" NUMPAGES ")),
+                new Run(new FieldChar { FieldCharType = FieldCharValues.Separate }), new Run(new Text("/3")),
+                new Run(new FieldChar { FieldCharType = FieldCharValues.End })));
+
+        var output = new NormalizeService().Normalize(path, TestApp.DefaultTemplate(), new NormalizeOptions { RemoveHeaderFooter = false });
+
+        var parsed = new OpenXmlParserService().Parse(output);
+        Assert.False(parsed.HasPageNumber);
+        Assert.Equal("页码 /3", Assert.Single(parsed.FooterTexts));
     }
 }

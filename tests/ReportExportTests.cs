@@ -68,5 +68,6 @@ public class ReportExportTests
         var summary = texts.IndexOf("【标客暗标审查汇总说明】");
         Assert.True(summary > 0);
         Assert.Contains(texts.Skip(summary), t => t.Contains("【中风险】页面-上边距错误"));
+        Assert.IsType<SectionProperties>(body.LastChild);
     }
 }

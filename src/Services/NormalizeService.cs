@@ -194,13 +194,18 @@ public class NormalizeService
 
     private static void RemovePageNumbers(DocumentFormat.OpenXml.Packaging.MainDocumentPart main)
     {
-        var fields = main.Document.Descendants<DocumentFormat.OpenXml.Wordprocessing.SimpleField>()
-            .Where(f => (f.Instruction?.Value ?? "").Contains("PAGE", StringComparison.OrdinalIgnoreCase)).ToList();
-        foreach (var f in fields) f.Remove();
-        // Complex field codes are blanked rather than removed so that the begin, separate and end
-        // markers stay balanced. The cached result text remains in the document.
-        foreach (var inst in main.Document.Descendants<DocumentFormat.OpenXml.Wordprocessing.FieldCode>()
-            .Where(i => (i.Text ?? "").Contains("PAGE", StringComparison.OrdinalIgnoreCase)).ToList()) inst.Text = string.Empty;
+        // Page numbers usually live in the footers and headers, so their parts are scanned as well
+        // as the body.
+        foreach (var root in new DocumentFormat.OpenXml.OpenXmlPartRootElement[] { main.Document }.Concat(main.HeaderParts.Select(h => h.Header)).Concat(main.FooterParts.Select(f => f.Footer)))
+        {
+            var fields = root.Descendants<DocumentFormat.OpenXml.Wordprocessing.SimpleField>()
+                .Where(f => (f.Instruction?.Value ?? "").Contains("PAGE", StringComparison.OrdinalIgnoreCase)).ToList();
+            foreach (var f in fields) f.Remove();
+            // Complex field codes are blanked rather than removed so that the begin, separate and end
+            // markers stay balanced. The cached result text remains in the document.
+            foreach (var inst in root.Descendants<DocumentFormat.OpenXml.Wordprocessing.FieldCode>()
+                .Where(i => (i.Text ?? "").Contains("PAGE", StringComparison.OrdinalIgnoreCase)).ToList()) inst.Text = string.Empty;
+        }
     }
 
     private static void RemoveComments(DocumentFormat.OpenXml.Packaging.MainDocumentPart main)

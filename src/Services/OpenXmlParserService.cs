@@ -128,21 +128,18 @@ public partial class OpenXmlParserService
 
     private static void ReadComments(DocumentInfo info, MainDocumentPart main)
     {
-        try
+        // A failure is left to SafeRead, which logs it.
+        var comments = main.WordprocessingCommentsPart?.Comments;
+        if (comments is null) return;
+        foreach (var c in comments.Elements<Comment>())
         {
-            var comments = main.WordprocessingCommentsPart?.Comments;
-            if (comments is null) return;
-            foreach (var c in comments.Elements<Comment>())
-            {
-                var text = c.InnerText?.Trim();
-                var author = c.Author?.Value;
-                // Only the non-blank parts are joined, so a comment with no author is stored as
-                // its text alone, with no separator.
-                var item = string.Join("：", new[] { author, text }.Where(x => !string.IsNullOrWhiteSpace(x)));
-                if (!string.IsNullOrWhiteSpace(item)) info.CommentTexts.Add(item);
-            }
+            var text = c.InnerText?.Trim();
+            var author = c.Author?.Value;
+            // Only the non-blank parts are joined, so a comment with no author is stored as
+            // its text alone, with no separator.
+            var item = string.Join("：", new[] { author, text }.Where(x => !string.IsNullOrWhiteSpace(x)));
+            if (!string.IsNullOrWhiteSpace(item)) info.CommentTexts.Add(item);
         }
-        catch { }
     }
 
     private static void ReadRevisions(DocumentInfo info, MainDocumentPart main)

@@ -238,6 +238,10 @@ public class ReportExportService
     private static void AppendAuditSummarySection(BodyX body, List<AuditIssue> summaryIssues)
     {
         if (summaryIssues.Count == 0) return;
+        // The body's closing section properties must stay its last child, so they are moved back
+        // behind the summary.
+        var sectPr = body.Elements<SectionProperties>().LastOrDefault();
+        sectPr?.Remove();
 
         body.Append(new Paragraph(new Run(new Break { Type = BreakValues.Page })));
         AddPara(body, "【标客暗标审查汇总说明】", 24, true);
@@ -263,6 +267,7 @@ public class ReportExportService
         {
             AddPara(body, $"……其余 {groups.Count - 120} 类汇总问题已省略，请查看 Word 报告或 Excel 清单。", 20);
         }
+        if (sectPr != null) body.Append(sectPr);
     }
 
     private static int GetNextCommentId(Comments comments)
