@@ -206,19 +206,19 @@ namespace DordeTix.Views
                         file.Status = "审查中";
                         FileGrid.Items.Refresh();
 
-                        Report(10, "");
+                        Report(10, "读取文件");
                         await Task.Delay(60);
 
-                        Report(20, "");
+                        Report(20, "解析文档结构");
                         await Task.Delay(60);
 
-                        Report(35, "");
+                        Report(35, "识别标题层级");
                         await Task.Delay(60);
 
-                        Report(55, "");
+                        Report(55, "执行暗标规则审查");
                         var result = await Task.Run(() => _audit.Audit(file.FilePath, template, options));
 
-                        Report(85, "");
+                        Report(85, "汇总审查结果");
 
                         foreach (var issue in result)
                         {
@@ -231,7 +231,7 @@ namespace DordeTix.Views
                         file.SuggestionCount = result.Count(x => x.RiskLevel == "建议项");
                         file.Status = "审查完成";
 
-                        Report(95, "");
+                        Report(95, "本文件审查完成");
                     }
                     catch (Exception ex)
                     {
@@ -414,9 +414,17 @@ namespace DordeTix.Views
 
             var templateName = (TemplateCombo.SelectedItem as AuditTemplate)?.TemplateName ?? "默认模板";
             var baseName = _files.FirstOrDefault()?.FileName ?? "暗标审查";
-            var path = _report.ExportWordReport(_issues, baseName, templateName);
-            UpdateOperationStatus("Word 审查报告已导出");
-            MessageBox.Show("Word 审查报告已导出：\r\n" + path, "导出成功");
+            try
+            {
+                var path = _report.ExportWordReport(_issues, baseName, templateName);
+                UpdateOperationStatus("Word 审查报告已导出");
+                MessageBox.Show("Word 审查报告已导出：\r\n" + path, "导出成功");
+            }
+            catch (Exception ex)
+            {
+                _log.Error("导出Word审查报告失败", ex);
+                MessageBox.Show("导出Word审查报告失败：\r\n" + ex.Message, "错误");
+            }
         }
 
         private async void ExportExcel_Click(object sender, RoutedEventArgs e)
@@ -433,9 +441,17 @@ namespace DordeTix.Views
             }
 
             var baseName = _files.FirstOrDefault()?.FileName ?? "暗标审查";
-            var path = _report.ExportExcel(_issues, baseName);
-            UpdateOperationStatus("Excel 问题清单已导出");
-            MessageBox.Show("Excel 问题清单已导出：\r\n" + path, "导出成功");
+            try
+            {
+                var path = _report.ExportExcel(_issues, baseName);
+                UpdateOperationStatus("Excel 问题清单已导出");
+                MessageBox.Show("Excel 问题清单已导出：\r\n" + path, "导出成功");
+            }
+            catch (Exception ex)
+            {
+                _log.Error("导出Excel问题清单失败", ex);
+                MessageBox.Show("导出Excel问题清单失败：\r\n" + ex.Message, "错误");
+            }
         }
 
         private async void ExportAnnotated_Click(object sender, RoutedEventArgs e)
@@ -457,7 +473,7 @@ namespace DordeTix.Views
             {
                 var fileIssues = _issues
                     .Where(i => string.Equals(i.FilePath, file.FilePath, StringComparison.OrdinalIgnoreCase) ||
-                                string.Equals(i.FileName, file.FileName, StringComparison.OrdinalIgnoreCase))
+                                (string.IsNullOrWhiteSpace(i.FilePath) && string.Equals(i.FileName, file.FileName, StringComparison.OrdinalIgnoreCase)))
                     .ToList();
 
                 if (!fileIssues.Any())

@@ -99,8 +99,12 @@ namespace DordeTix.Views
                 // The file replaces the current list rather than merging with it. Lines are
                 // trimmed, blank lines are dropped and duplicates are removed, keeping the first
                 // occurrence.
-                var words = File.ReadAllLines(dlg.FileName).Select(x => x.Trim()).Where(x => x.Length > 0).Distinct().ToList();
-                WordList.ItemsSource = words;
+                try
+                {
+                    var words = File.ReadAllLines(dlg.FileName).Select(x => x.Trim()).Where(x => x.Length > 0).Distinct().ToList();
+                    WordList.ItemsSource = words;
+                }
+                catch (Exception ex) { MessageBox.Show("词库导入失败：\r\n" + ex.Message, "错误"); }
             }
         }
 
@@ -114,8 +118,12 @@ namespace DordeTix.Views
             var dlg = new SaveFileDialog { Filter = "文本文件 (*.txt)|*.txt", FileName = CurrentType + ".txt" };
             if (dlg.ShowDialog() == true)
             {
-                File.WriteAllLines(dlg.FileName, WordList.Items.Cast<string>());
-                MessageBox.Show("导出完成。", "提示");
+                try
+                {
+                    File.WriteAllLines(dlg.FileName, WordList.Items.Cast<string>());
+                    MessageBox.Show("导出完成。", "提示");
+                }
+                catch (Exception ex) { MessageBox.Show("词库导出失败：\r\n" + ex.Message, "错误"); }
             }
         }
 

@@ -102,10 +102,12 @@ namespace DordeTix.Views
                 FullBlack = NBlack.IsChecked == true
             };
 
-            // Files are processed one at a time on the UI thread. Items marked "格式不支持" at import
+            // Files are processed one at a time off the UI thread, from a snapshot of the list, so
+            // the grid shows each status while the batch runs. Items marked "格式不支持" at import
             // are skipped. Already processed files are not excluded, so running again re-processes
-            // them.
-            foreach (var file in _files.Where(f => f.Status != "格式不支持"))
+            // them. The button stays off until the batch ends, so one batch runs at a time.
+            if (sender is UIElement button) button.IsEnabled = false;
+            foreach (var file in _files.Where(f => f.Status != "格式不支持").ToList())
             {
                 try
                 {
@@ -113,7 +115,7 @@ namespace DordeTix.Views
                     // The items do not notify changes, so the grid is refreshed by hand to show
                     // the in-progress status.
                     FileGrid.Items.Refresh();
-                    var output = _normalize.Normalize(file.FilePath, template, options);
+                    var output = await Task.Run(() => _normalize.Normalize(file.FilePath, template, options));
                     file.Status = "已规范化：" + output;
                 }
                 catch (Exception ex)
@@ -125,6 +127,7 @@ namespace DordeTix.Views
             }
             // This final refresh shows the last file's result status.
             FileGrid.Items.Refresh();
+            if (sender is UIElement started) started.IsEnabled = true;
         }
     }
 }

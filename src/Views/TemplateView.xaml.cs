@@ -284,9 +284,9 @@ namespace DordeTix.Views
                 // order cannot change the result.
                 if (s.StartsWith(kv.Key, StringComparison.OrdinalIgnoreCase)) return (kv.Key, kv.Value);
             }
-            // This keeps only digits and dots, so "13磅" gives 13 and a custom name "13磅". Text
-            // with two numbers such as "1.5 and 2" collapses to "1.52" and fails or misparses.
-            string numeric = new string(s.Where(c => char.IsDigit(c) || c == '.').ToArray());
+            // This takes the first run of digits and dots, so "13磅" gives 13 and a custom name
+            // "13磅", and the shown form "13磅（13磅）" gives 13 too.
+            string numeric = new string(s.SkipWhile(c => !char.IsDigit(c) && c != '.').TakeWhile(c => char.IsDigit(c) || c == '.').ToArray());
             // The name is built from the number with one decimal, for example 10.25 becomes
             // "10.3磅". The stored pt keeps the full value.
             if (double.TryParse(numeric, out double pt)) return ($"{pt:0.#}磅", pt);
@@ -341,9 +341,9 @@ namespace DordeTix.Views
             string name = Interaction.InputBox("请输入新模板名称：", "另存为模板", Current.TemplateName + "_副本", -1, -1);
             if (string.IsNullOrWhiteSpace(name)) return;
             name = name.Trim();
-            // The current template is excluded so that a copy may reuse a name that differs only
-            // in case from its source.
-            if (_templates.Any(x => x != Current && string.Equals(x.TemplateName, name, StringComparison.OrdinalIgnoreCase)))
+            // The copy is a new template, so as in Add any name match, its source's too, counts as
+            // a duplicate.
+            if (_templates.Any(x => string.Equals(x.TemplateName, name, StringComparison.OrdinalIgnoreCase)))
             { MessageBox.Show("已存在同名模板，请更换名称。", "提示"); return; }
             Read(Current);
             var copy = _service.CreateTemplate(name, Current);
