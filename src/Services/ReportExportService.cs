@@ -4,7 +4,6 @@ using DordeTix.Models;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using BodyX = DocumentFormat.OpenXml.Wordprocessing.Body;
 using RunProperties = DocumentFormat.OpenXml.Wordprocessing.RunProperties;
 
 namespace DordeTix.Services;
@@ -19,12 +18,11 @@ public class ReportExportService
     {
         var issues = sourceIssues.ToList();
         AppFolders.EnsureAll();
-        var reportDir = AppFolders.ReportsDir;
-        var outPath = Path.Combine(reportDir, $"{Path.GetFileNameWithoutExtension(baseFileName)}_暗标审查报告_{DateTime.Now:yyyyMMddHHmmss}.docx");
+        var outPath = Path.Combine(AppFolders.ReportsDir, $"{Path.GetFileNameWithoutExtension(baseFileName)}_暗标审查报告_{DateTime.Now:yyyyMMddHHmmss}.docx");
         using WordprocessingDocument doc = WordprocessingDocument.Create(outPath, WordprocessingDocumentType.Document);
         MainDocumentPart main = doc.AddMainDocumentPart();
-        main.Document = new Document(new BodyX());
-        BodyX body = main.Document.Body!;
+        main.Document = new Document(new Body());
+        Body body = main.Document.Body!;
         AddPara(body, "标客暗标审查报告", 28, true);
         AddPara(body, "审查文件：" + baseFileName);
         AddPara(body, "审查模板：" + templateName);
@@ -235,7 +233,7 @@ public class ReportExportService
         return false;
     }
 
-    private static void AppendAuditSummarySection(BodyX body, List<AuditIssue> summaryIssues)
+    private static void AppendAuditSummarySection(Body body, List<AuditIssue> summaryIssues)
     {
         if (summaryIssues.Count == 0) return;
         // The body's closing section properties must stay its last child, so they are moved back
@@ -272,12 +270,12 @@ public class ReportExportService
 
     private static int GetNextCommentId(Comments comments)
     {
-        var ids = (comments.Elements<Comment>())
+        var ids = comments.Elements<Comment>()
             .Select(c => int.TryParse(c.Id?.Value, out var val) ? val : -1);
         // With no comments or only non-numeric ids the maximum is -1, so numbering starts at 0.
         return ids.DefaultIfEmpty(-1).Max() + 1;
     }
-    private static Paragraph? FindTargetParagraph(BodyX body, AuditIssue issue)
+    private static Paragraph? FindTargetParagraph(Body body, AuditIssue issue)
     {
         // Keywords are tried in order, ActualValue first, and the first paragraph in document
         // order that contains one wins, so a short common value can attach the comment to an
@@ -328,7 +326,7 @@ public class ReportExportService
         paragraph.Append(new Run(new CommentReference { Id = id.ToString() }));
     }
 
-    private static void AddPara(BodyX body, string text, int size = 22, bool bold = false)
+    private static void AddPara(Body body, string text, int size = 22, bool bold = false)
     {
         // FontSize is in half-points, so the default 22 is 11 pt and the title size 28 is 14 pt.
         RunProperties runProps = new(
