@@ -25,7 +25,7 @@ public class NormalizeService
         using var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(output, true);
         var mainPart = doc.MainDocumentPart ?? throw new InvalidOperationException("无法读取 Word 主文档结构");
         var body = mainPart.Document.Body ?? throw new InvalidOperationException("文档正文为空");
-        var styles = (mainPart.StyleDefinitionsPart as DocumentFormat.OpenXml.Packaging.StyleDefinitionsPart)?.Styles;
+        var styles = mainPart.StyleDefinitionsPart?.Styles;
         var numbering = mainPart.NumberingDefinitionsPart;
 
         // Removals run before paragraph formatting, so runs that are stripped are not formatted

@@ -19,7 +19,7 @@ public partial class OpenXmlParserService
         using var doc = WordprocessingDocument.Open(filePath, false);
         var main = doc.MainDocumentPart ?? throw new InvalidOperationException("无法读取 Word 主文档结构");
         var body = main.Document.Body ?? throw new InvalidOperationException("文档正文为空");
-        var styles = (main.StyleDefinitionsPart as StylesPart)?.Styles;
+        var styles = main.StyleDefinitionsPart?.Styles;
         var numbering = main.NumberingDefinitionsPart;
 
         int idx = 0;

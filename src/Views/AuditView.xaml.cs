@@ -188,7 +188,7 @@ namespace DordeTix.Views
                     {
                         int percent = Math.Min(
                             99,
-                            basePercent + (int)Math.Round((double)fileWeight * (stagePercent / 100d)));
+                            basePercent + (int)Math.Round(fileWeight * (stagePercent / 100d)));
 
                         UpdateAuditProgress(new AuditProgressInfo
                         {
